@@ -304,7 +304,7 @@ namespace PrClient
                 return;
             }
 
-            if (clReadWrite.FernwartungWurdeBeendet && Text != "Verbindung beendet")
+            if (clReadWrite.FernwartungWurdeBeendet && Text != "Verbindung wurde vom Client beendet.")
                 return;
 
             PaintBitmap = GetBitmap(Text);
