@@ -221,6 +221,7 @@ namespace PrClient
                     {
                         if (client.Connected == false)
                         {
+                            client.Close();
                             client = null;
                         }
                     }
@@ -239,10 +240,22 @@ namespace PrClient
                                 rw2.SendStream(LeitungStream, ref Fehler);
                                 if (Fehler != string.Empty)
                                 {
+                                    client.Close();
                                     client = null;
                                     LeitungStream = null;
                                 }
                             }
+                            else
+                            {
+                                // ohne "OK" ist die Leitung nicht angemeldet
+                                client.Close();
+                                client = null;
+                            }
+                        }
+                        else
+                        {
+                            client.Close();
+                            client = null;
                         }
                         if (client != null)
                         {
@@ -267,6 +280,10 @@ namespace PrClient
                 }
                 catch
                 {
+                    // z.B. ist der Server noch nicht erreichbar: nächster Versuch
+                    if (client != null)
+                        client.Close();
+                    client = null;
                 }
 
                 if (client != null) break;
@@ -585,6 +602,8 @@ namespace PrClient
                             PictureboxBild(Ic, X, Y);
                         }
                     }
+                    else
+                        break;
                 }
                 catch
                 {

@@ -136,7 +136,8 @@ namespace PrClient
           }
           if (ns.CanRead == true)
           {
-            if (ns.DataAvailable)
+            // Read wartet auf Daten und liefert 0, wenn die Gegenseite die Verbindung geschlossen hat
+            if (bytesSize < Anzahl)
             {
               int numberOfBytesRead = 0;
               do
@@ -147,6 +148,11 @@ namespace PrClient
                   deleteArray = new byte[1024];
 
                 numberOfBytesRead = ns.Read(deleteArray, 0, deleteArray.Length);
+                if (numberOfBytesRead == 0)
+                {
+                  ProtokollText?.Invoke(this, "ReadBytes, Fehler:\nDie Verbindung wurde von der Gegenseite geschlossen.");
+                  return null;
+                }
                 if (numberOfBytesRead > 0)
                   buffer.Write(deleteArray, 0, numberOfBytesRead);
                 bufferSize -= numberOfBytesRead;

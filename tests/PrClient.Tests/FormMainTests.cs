@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -119,6 +120,40 @@ namespace PrClient.Tests
             Klick();
             Assert.Equal(2, Meldungen);
             Assert.Equal("keine Verbindung", Steuerelement<Button>("button1").Text);
+
+            // unter 127.0.0.1:22456 begrüßt die Gegenstelle nicht mit "OK"
+            TcpListener Gegenstelle = new TcpListener(IPAddress.Loopback, 22456);
+            Gegenstelle.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (TcpClient Client = Gegenstelle.AcceptTcpClient())
+                        {
+                            clReadWrite rw = new clReadWrite();
+                            string SendeFehler = string.Empty;
+                            rw.ClearStream();
+                            rw.WriteString("NEIN");
+                            rw.SendStream(Client.GetStream(), ref SendeFehler);
+                        }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+            Starten();
+            Steuerelement<TextBox>("tbTicket").Text = "127.0.0.1";
+            Klick();
+            Gegenstelle.Stop();
+            Assert.Equal(3, Meldungen);
+            Assert.Equal("keine Verbindung", Steuerelement<Button>("button1").Text);
+
+            // der Vortragende bricht mitten in der Sitzung ab
+            Starten();
+            Steuerelement<TextBox>("tbTicket").Text = "12345";
+            Klick();
+            Assert.True(Warten(() => Anzahl(Panel(), Color.Red) > 1000, 10000));
+            Server.Kill();
+            Assert.True(Warten(() => { Bitmap Bild = Panel(); return Anzahl(Bild, Color.Red) == 0 && TextInDerMitte(Bild); }, 10000));
         }
 
         /// <summary>
@@ -126,6 +161,11 @@ namespace PrClient.Tests
         /// </summary>
         private void Starten()
         {
+            if (Form != null)
+            {
+                MeldungSchliessen.Dispose();
+                Form.Close();
+            }
             clReadWrite.FernwartungWurdeBeendet = false;
             Form = new FormMain();
             Form.Show();
