@@ -17,7 +17,9 @@ namespace PrClient
             string url = "http://dbconnect.remote.example" +
                                    "?TODO=GetFwIpPort" +
                                    "&TI=" + tic;
-            string wert = clKonvertieren.HexStringToString(WebRequestSenden(url));
+            string wert = clKonvertieren.HexStringToString(WebRequestSenden(url, ref Fehler));
+            if (Fehler != string.Empty)
+                return false;
             if (wert.StartsWith("Error"))
             {
                 Fehler = wert;
@@ -34,7 +36,7 @@ namespace PrClient
             return false;
         }
 
-        public static string WebRequestSenden(string Wert)
+        public static string WebRequestSenden(string Wert, ref string Fehler)
         {
             HttpWebRequest httpWebRequest = null;
             Stream objResponseStream = null;
@@ -59,8 +61,9 @@ namespace PrClient
                 StreamReader sr = new StreamReader(objResponseStream, System.Text.Encoding.UTF8);
                 ret = sr.ReadToEnd().Split(Environment.NewLine.ToCharArray())[0];
             }
-            catch
+            catch (Exception exp)
             {
+                Fehler = exp.Message;
             }
             finally
             {
