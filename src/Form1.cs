@@ -324,7 +324,10 @@ namespace PrClient
             if (clReadWrite.FernwartungWurdeBeendet && Text != "Verbindung wurde vom Client beendet.")
                 return;
 
+            Bitmap Vorher = PaintBitmap;
             PaintBitmap = GetBitmap(Text);
+            if (Vorher != null)
+                Vorher.Dispose();
             nvcPanelControl1.Invalidate();
             Application.DoEvents();
         }
@@ -374,8 +377,11 @@ namespace PrClient
             StringFormat Fmt = new StringFormat();
             Fmt.Alignment = StringAlignment.Center;
             Fmt.LineAlignment = StringAlignment.Center;
-            Gp.DrawString(Text, new Font("Arial", 16), Brushes.Blue, nvcPanelControl1.ClientRectangle, Fmt);
+            Font Schrift = new Font("Arial", 16);
+            Gp.DrawString(Text, Schrift, Brushes.Blue, nvcPanelControl1.ClientRectangle, Fmt);
             Gp.Dispose();
+            Schrift.Dispose();
+            Fmt.Dispose();
 
             return Bmp;
         }
