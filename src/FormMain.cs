@@ -22,7 +22,7 @@ namespace PrClient
         NetworkStream Leitung3;
         #endregion
 
-        BildanzeigePanel nvcPanelControl1 = new BildanzeigePanel();
+        BildanzeigePanel panelBildanzeige = new BildanzeigePanel();
 
         clReadWrite rw2 = new clReadWrite();
         clReadWrite rw3 = new clReadWrite();
@@ -58,11 +58,11 @@ namespace PrClient
         /// </summary>
         private void FormMain_Load(object sender, EventArgs e)
         {
-            nvcPanelControl1.BackColor = Color.White;
-            nvcPanelControl1.Cursor = Cursors.Cross;
-            nvcPanelControl1.Dock = DockStyle.Fill;
-            nvcPanelControl1.Paint += nvcPanelControl1_Paint;
-            panelContainer.Controls.Add(nvcPanelControl1);
+            panelBildanzeige.BackColor = Color.White;
+            panelBildanzeige.Cursor = Cursors.Cross;
+            panelBildanzeige.Dock = DockStyle.Fill;
+            panelBildanzeige.Paint += panelBildanzeige_Paint;
+            panelContainer.Controls.Add(panelBildanzeige);
             PictureboxText("Geben Sie Ihr Ticket/Ip ein und\ndrücken Sie Präsentation starten.");
         }
 
@@ -328,7 +328,7 @@ namespace PrClient
             PaintBitmap = GetBitmap(Text);
             if (Vorher != null)
                 Vorher.Dispose();
-            nvcPanelControl1.Invalidate();
+            panelBildanzeige.Invalidate();
             Application.DoEvents();
         }
 
@@ -344,7 +344,7 @@ namespace PrClient
             }
 
             PaintBitmap = Bmp;
-            nvcPanelControl1.Invalidate();
+            panelBildanzeige.Invalidate();
             Application.DoEvents();
         }
 
@@ -361,7 +361,7 @@ namespace PrClient
 
             PaintCursor = Ic;
             PaintCursorPosition = new Point(X, Y);
-            nvcPanelControl1.Invalidate();
+            panelBildanzeige.Invalidate();
             Application.DoEvents();
         }
 
@@ -370,7 +370,7 @@ namespace PrClient
         /// </summary>
         private Bitmap GetBitmap(string Text)
         {
-            Bitmap Bmp = new Bitmap(nvcPanelControl1.Width, nvcPanelControl1.Height);
+            Bitmap Bmp = new Bitmap(panelBildanzeige.Width, panelBildanzeige.Height);
 
             // Text zentriert zeichnen
             Graphics Gp = Graphics.FromImage(Bmp);
@@ -378,7 +378,7 @@ namespace PrClient
             Fmt.Alignment = StringAlignment.Center;
             Fmt.LineAlignment = StringAlignment.Center;
             Font Schrift = new Font("Arial", 16);
-            Gp.DrawString(Text, Schrift, Brushes.Blue, nvcPanelControl1.ClientRectangle, Fmt);
+            Gp.DrawString(Text, Schrift, Brushes.Blue, panelBildanzeige.ClientRectangle, Fmt);
             Gp.Dispose();
             Schrift.Dispose();
             Fmt.Dispose();
@@ -389,20 +389,20 @@ namespace PrClient
         /// <summary>
         /// Paint Event
         /// </summary>
-        private void nvcPanelControl1_Paint(object sender, PaintEventArgs e)
+        private void panelBildanzeige_Paint(object sender, PaintEventArgs e)
         {
             e.Graphics.Clear(Color.White);
 
             try
             {
                 // Zeichenbereich abzüglich Rahmenabstand
-                Rectangle Rect = new Rectangle(0, 0, (nvcPanelControl1.Width - (Rahmenabstand * 2)), (nvcPanelControl1.Height - (Rahmenabstand * 2)));
+                Rectangle Rect = new Rectangle(0, 0, (panelBildanzeige.Width - (Rahmenabstand * 2)), (panelBildanzeige.Height - (Rahmenabstand * 2)));
 
                 {
                     // das Screenbitmap in der Mitte des Panels anzeigen (größe wird schon mit Umrechnungsfaktor berechnet).
                     if (PaintBitmap != null)
                     {
-                        Screen_Umrechnungsfaktor = GetUmrechnungsfaktor(nvcPanelControl1.Width, nvcPanelControl1.Height, PaintBitmap.Width, PaintBitmap.Height);  // Umrechnungsfaktor bezogen auf nvcPanelScreen berechnen
+                        Screen_Umrechnungsfaktor = GetUmrechnungsfaktor(panelBildanzeige.Width, panelBildanzeige.Height, PaintBitmap.Width, PaintBitmap.Height);  // Umrechnungsfaktor bezogen auf panelBildanzeige berechnen
 
                         int l = 0;
                         int t = 0;

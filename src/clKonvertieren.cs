@@ -128,26 +128,26 @@ namespace PrClient
       double newNumber = Convert.ToDouble(Wert);
       double basis = Convert.ToDouble(Basis);
       string ret = string.Empty;
-      double res1, res2, res3;
-      int num2;
-      string num1;
+      double quotient, wholePart, fraction;
+      int digit;
+      string digitText;
 
       do
       {
-        res1 = newNumber / basis;
-        res2 = Math.Floor(res1);
-        res3 = res1 - res2;
-        num2 = Convert.ToInt32(Math.Round(res3 * basis, 0));
-        if (num2 > 9)
-          num1 = Convert.ToChar(64 + num2 - 9).ToString();
+        quotient = newNumber / basis;
+        wholePart = Math.Floor(quotient);
+        fraction = quotient - wholePart;
+        digit = Convert.ToInt32(Math.Round(fraction * basis, 0));
+        if (digit > 9)
+          digitText = Convert.ToChar(64 + digit - 9).ToString();
         else
-          num1 = num2.ToString();
+          digitText = digit.ToString();
         if (ret == string.Empty)
-          ret = num1;
+          ret = digitText;
         else
-          ret = ret.Insert(0, num1);
+          ret = ret.Insert(0, digitText);
 
-        newNumber = res2;
+        newNumber = wholePart;
 
       } while (newNumber != 0);
 

@@ -110,7 +110,7 @@ namespace PrClient
     }
     private byte[] ReadBytes(NetworkStream ns, int Anzahl)
     {
-      byte[] deleteArray;
+      byte[] readArray;
       int bufferSize = Anzahl, bytesSize = 0;
 
       if (Anzahl < 0)
@@ -143,18 +143,18 @@ namespace PrClient
               do
               {
                 if (bufferSize < 1024)
-                  deleteArray = new byte[bufferSize];
+                  readArray = new byte[bufferSize];
                 else
-                  deleteArray = new byte[1024];
+                  readArray = new byte[1024];
 
-                numberOfBytesRead = ns.Read(deleteArray, 0, deleteArray.Length);
+                numberOfBytesRead = ns.Read(readArray, 0, readArray.Length);
                 if (numberOfBytesRead == 0)
                 {
                   ProtokollText?.Invoke(this, "ReadBytes, Fehler:\nDie Verbindung wurde von der Gegenseite geschlossen.");
                   return null;
                 }
                 if (numberOfBytesRead > 0)
-                  buffer.Write(deleteArray, 0, numberOfBytesRead);
+                  buffer.Write(readArray, 0, numberOfBytesRead);
                 bufferSize -= numberOfBytesRead;
                 bytesSize += numberOfBytesRead;
               } while ((bytesSize < Anzahl) && ns.DataAvailable == true);

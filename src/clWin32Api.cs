@@ -63,7 +63,7 @@ namespace PrClient
     [DllImport("user32.dll")]
     public static extern IntPtr GetDC(IntPtr ptr);        //hDC
     [DllImport("user32.dll")]         //Get Screen Width and Hight i.e even Desktop  
-    public static extern int GetSystemMetrics(int abc);
+    public static extern int GetSystemMetrics(int nIndex);
     [DllImport("user32.dll")]
     public static extern IntPtr GetWindowDC(Int32 ptr);
     [DllImport("user32.dll")]
