@@ -83,7 +83,7 @@ namespace PrClient
         private void button1_Click(object sender, EventArgs e)
         {
             // schnelles Klicken verhindern
-            if (new TimeSpan(System.DateTime.Now.Ticks - LetzterKlick.Ticks).TotalSeconds < 3)
+            if ((DateTime.Now - LetzterKlick).TotalSeconds < 3)
                 return;
             LetzterKlick = DateTime.Now;
 
@@ -178,8 +178,7 @@ namespace PrClient
                 return;
 
             // Enter startet die Verbindung
-            Keys key = e.KeyCode;
-            if (key == Keys.Return) button1_Click(this, EventArgs.Empty);
+            if (e.KeyCode == Keys.Return) button1_Click(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -430,8 +429,8 @@ namespace PrClient
                         {
                             w = Convert.ToInt32(PaintCursor.Width * Screen_Umrechnungsfaktor);
                             h = Convert.ToInt32(PaintCursor.Height * Screen_Umrechnungsfaktor);
-                            t = Screen_Top + Convert.ToInt32((PaintCursorPosition.Y * Screen_Umrechnungsfaktor));
-                            l = Screen_Left + Convert.ToInt32((PaintCursorPosition.X * Screen_Umrechnungsfaktor));
+                            t = Screen_Top + Convert.ToInt32(PaintCursorPosition.Y * Screen_Umrechnungsfaktor);
+                            l = Screen_Left + Convert.ToInt32(PaintCursorPosition.X * Screen_Umrechnungsfaktor);
                             e.Graphics.DrawIconUnstretched(PaintCursor, new Rectangle(l, t, w, h));
                         }
                     }

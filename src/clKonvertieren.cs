@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Drawing2D;
 using System.Text;
 
 namespace PrClient
@@ -185,7 +184,7 @@ namespace PrClient
 
       StringBuilder sb = new StringBuilder();
       foreach (char ch in Wert)
-        sb.Append(clKonvertieren.ToBase((int)ch, 16));
+        sb.Append(clKonvertieren.ToBase(ch, 16));
       return sb.ToString();
     }
     public static string HexStringToString(string Wert)

@@ -74,7 +74,6 @@ namespace PrClient
     private string ReceiveString(NetworkStream ns, ref string Fehler)
     {
       Fehler = string.Empty;
-      int iStartPos = 0;
       try
       {
         byte[] getStartBytes = ReadBytes(ns, 4);
@@ -99,7 +98,7 @@ namespace PrClient
           ProtokollText?.Invoke(this, "ReceiveString, Fehler:\n" + Fehler);
           return string.Empty;
         }
-        return System.Text.Encoding.UTF8.GetString(getStartBytes, iStartPos, getStartBytes.Length);
+        return System.Text.Encoding.UTF8.GetString(getStartBytes, 0, getStartBytes.Length);
       }
       catch (Exception exp)
       {
@@ -242,7 +241,7 @@ namespace PrClient
       if (SendeStream != null)
         SendeStream.Dispose();
       SendeStream = new MemoryStream();
-      SendeStream.Write(BitConverter.GetBytes((int)0), 0, 4);
+      SendeStream.Write(BitConverter.GetBytes(0), 0, 4);
     }
     public void SendStream(NetworkStream ns, ref string Fehler)
     {
@@ -289,7 +288,7 @@ namespace PrClient
       try
       {
         byte[] daten = System.Text.Encoding.UTF8.GetBytes(Text);
-        ns.Write(BitConverter.GetBytes(Convert.ToInt32(daten.Length)), 0, 4);
+        ns.Write(BitConverter.GetBytes(daten.Length), 0, 4);
         ns.Write(daten, 0, daten.Length);
       }
       catch (Exception exp)
