@@ -173,7 +173,7 @@ namespace PrClient
         /// </summary>
         private void FormMain_KeyDown(object sender, KeyEventArgs e)
         {
-            // ab hier ist das Formular "gesperrt", wenn der Button1 nicht Enbabled ist.
+            // ab hier ist das Formular "gesperrt", wenn der Button1 nicht Enabled ist.
             if (button1.Enabled == false)
                 return;
 
@@ -215,7 +215,7 @@ namespace PrClient
                     client.NoDelay = true;
                     NetworkStream LeitungStream = client.GetStream();
 
-                    // Verbindung herstelllen
+                    // Verbindung herstellen
                     if (client != null)
                     {
                         if (client.Connected == false)
@@ -291,7 +291,7 @@ namespace PrClient
         }
 
         /// <summary>
-        /// Verbindung wurde vrom Client gestoppt.
+        /// Verbindung wurde vom Client gestoppt.
         /// </summary>
         private void VerbindungWurdeGestoppt(string Bemerkung)
         {
@@ -310,7 +310,7 @@ namespace PrClient
         #region Picturebox
 
         /// <summary>
-        /// Text in der Pictubebox ausgegeben
+        /// Text in der Picturebox ausgeben
         /// </summary>
         private void PictureboxText(string Text)
         {
@@ -615,7 +615,7 @@ namespace PrClient
                     break;
                 }
 
-                // Cursor darf nicht "überhohlen"
+                // Cursor darf nicht "überholen"
                 System.Threading.Thread.Sleep(5);
             }
 

@@ -62,7 +62,7 @@ namespace PrClient
     public static extern IntPtr GetDesktopWindow();
     [DllImport("user32.dll")]
     public static extern IntPtr GetDC(IntPtr ptr);        //hDC
-    [DllImport("user32.dll")]         //Get Screen Width and Hight i.e even Desktop  
+    [DllImport("user32.dll")]         //Get Screen Width and Height i.e even Desktop  
     public static extern int GetSystemMetrics(int nIndex);
     [DllImport("user32.dll")]
     public static extern IntPtr GetWindowDC(Int32 ptr);
